@@ -46,11 +46,11 @@ namespace Ralnelix.Common.Install.Authorization.Tests
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(folder);
             string licenceFileName = Path.Combine(folder, "licence.txt");
-            File.WriteAllLines(licenceFileName, new[] { "<1<2<3<AUTO FILL RALNELIX LICENCE DETAILS FILE>3>2>1>", "2021-2", "Company", "1234", "LICENCE-CODE" });
+            File.WriteAllLines(licenceFileName, new[] { "<1<2<3<AUTO FILL RALNELIX LICENCE DETAILS FILE>3>2>1>", "Company", "1234", LicenceCode, AuthorizationCode });
 
             Task typeFileName = Task.Run(() =>
             {
-                RunXdotool($"search --sync --name \"Test Product - Open Licence File\" windowfocus --sync type \"{licenceFileName}\"");
+                RunXdotool($"search --sync --onlyvisible --name \"Test Product - Open Licence File\" windowfocus --sync type \"{licenceFileName}\"");
                 RunXdotool("key Return");
             });
 
@@ -58,7 +58,7 @@ namespace Ralnelix.Common.Install.Authorization.Tests
             await typeFileName;
             Directory.Delete(folder, true);
 
-            Assert.Equal(("2021-2", "Company", "1234", "LICENCE-CODE"), licenceDetails);
+            Assert.Equal(("Company", "1234", LicenceCode, AuthorizationCode), licenceDetails);
         }
 
         [Fact]
