@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
-using Ralnelix.Common.Install.Authorization;
 using Xunit;
 
 namespace Ralnelix.Common.Install.Authorization.Tests
