@@ -273,7 +273,7 @@ namespace Ralnelix.Common.Install.Authorization
         public static string EncryptCode(string plainTextCode)
         {
             plainTextCode = plainTextCode.Replace("-", string.Empty).Trim();
-            return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(plainTextCode.Substring(0, plainTextCode.Length - 4))) + plainTextCode.Substring(plainTextCode.Length - 4, 4);
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(plainTextCode.Substring(0, plainTextCode.Length - 4))) + plainTextCode.Substring(plainTextCode.Length - 4, 4);
         }
 
         public static string DecryptCode(string encryptedCode)
@@ -284,7 +284,7 @@ namespace Ralnelix.Common.Install.Authorization
             }
 
             byte[] base64EncodedBytes = Convert.FromBase64String(encryptedCode.Substring(0, encryptedCode.Length - 4));
-            return System.Text.Encoding.UTF8.GetString(base64EncodedBytes) + encryptedCode.Substring(encryptedCode.Length - 4, 4);
+            return Encoding.UTF8.GetString(base64EncodedBytes) + encryptedCode.Substring(encryptedCode.Length - 4, 4);
         }
     }
 
